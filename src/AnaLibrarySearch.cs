@@ -187,7 +187,7 @@ namespace MSAna.CommandLine
                                 // A value that contains any of the three method names is accepted;
                                 // anything else becomes "Random Sequence".
                                 parameters.DecoyGeneration = GetStringFromList("decoy_method", xmlFile.Value,
-                                    new string[] { "Random Sequence", "Reverse Sequence", "Shift Sequence" },
+                                    new string[] { "Random Sequence", "Reverse Sequence", "Shift Sequence", "Swap Precursor" },
                                         "Random Sequence");
                                 break;
                             case "FRAGMENT_TYPE":
@@ -409,10 +409,10 @@ namespace MSAna.CommandLine
                                 // umod:mod emits nothing.
                                 if (recordID != 0)
                                 {
-                                    foreach (Modification.ModPosition position in specificities.Keys)
+                                    foreach (Modification.ModPosition modPosition in specificities.Keys)
                                     {
                                         modifications.Add(new Modification(recordID, title,
-                                        massShift, position, specificities[position]));
+                                        massShift, modPosition, specificities[modPosition]));
                                     }
                                 }
                                 recordID = 0;
@@ -903,7 +903,7 @@ namespace MSAna.CommandLine
                 elapsedTimeSearch = elapsedTimeSearch + ts.Seconds + " s";
                 log.Info(elapsedTimeSearch);
 
-                CleanupNode();
+                if (!NodeIsCompleted) CleanupNode();
             }
         }
 
