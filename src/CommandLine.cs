@@ -66,8 +66,8 @@ namespace MSAna.CommandLine
             {
                 Console.WriteLine("No arguments given. Default parameters will be used  ...");
                 args = new[]
-                {"-spec",".\\spectra\\" ,
-                 "-lib",".\\library\\" ,
+                {"-spec","./spectra/" ,
+                 "-lib","./library/" ,
                  "-para","settings.xml" };
             }
             // Exactly six entries (three keyword/value pairs) are accepted; any other count prints

@@ -15,7 +15,7 @@ namespace MSAna.CommandLine
         public const string ExtensionXML  = ".xml";
         public const string ExtensionMGF  = ".mgf";
 
-        public static readonly List<string> ParamList = new List<string> { "-spec", "-lib", "-set" };
+        public static readonly List<string> ParamList = new List<string> { "-spec", "-lib", "-para" };
 
     }
 }
