@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace MSAna.Tests
 {
-    internal class ProgramRun
+    public class ProgramRun
     {
         public static readonly string ProgramDirectory = AppContext.BaseDirectory;
         public static readonly string LogFile = Path.Combine(ProgramDirectory, "MSAna", "Log", "MSAnaLog" + DateTime.Today.ToString("_yyyy-MM") + ".log");
