@@ -76,9 +76,12 @@ namespace MSAna.Tests
                 .ToDictionary(cell => cell.Item1, cell => cell.value)).ToList();
         }
 
-        public static string ReadLog()
+        /// <summary>
+        /// A log file (the program's by default) read while its writer may still hold it open.
+        /// </summary>
+        public static string ReadLog(string file = null)
         {
-            using var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var stream = new FileStream(file ?? LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             return new StreamReader(stream).ReadToEnd();
         }
     }

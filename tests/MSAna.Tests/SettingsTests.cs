@@ -30,13 +30,6 @@ namespace MSAna.Tests
             return search.parameters;
         }
 
-        private static string ReadLog()
-        {
-            var file = Directory.GetFiles(Path.Combine(LogDirectory, "Log")).Single();
-            using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return new StreamReader(stream).ReadToEnd();
-        }
-
         [Fact]
         public void EveryElementIsRead()
         {
@@ -64,7 +57,7 @@ namespace MSAna.Tests
             Assert.Equal(15, parameters.PeakPickingDepth);
             Assert.Equal(0.005, parameters.PrecursorMassTolerance.GetAbsoluteTolerance(500), 9);
             Assert.Equal(new[] { Ion.b, Ion.y }, parameters.ScoringIons);
-            var log = ReadLog();
+            var log = ProgramRun.ReadLog(Directory.GetFiles(Path.Combine(LogDirectory, "Log")).Single());
             foreach (var value in new[] { "<decoy_search> \"maybe\"", "<picking_depth> \"60\"", "<show_ranks> \"0\"", "<fragment_method> \"ETD\"", "<MS1_tolerance> \"2000Da\"" })
             {
                 Assert.Contains(value, log);
