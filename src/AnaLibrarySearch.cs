@@ -184,7 +184,7 @@ namespace MSAna.CommandLine
                                 break;
                             case "DECOY_METHOD":
                                 xmlFile.Read();
-                                // A value that contains any of the three method names is accepted;
+                                // A value that contains any of the four method names is accepted;
                                 // anything else becomes "Random Sequence".
                                 parameters.DecoyGeneration = GetStringFromList("decoy_method", xmlFile.Value,
                                     new string[] { "Random Sequence", "Reverse Sequence", "Shift Sequence", "Swap Precursor" },
