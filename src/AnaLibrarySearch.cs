@@ -746,15 +746,15 @@ namespace MSAna.CommandLine
                             // Fills the decoy database from the target accessor and passes the
                             // shared token.
                             decoyGenerator.CreateDecoyLibrarySql(targetDatabaseAccessor, decoyDatabaseAccessor, tokenSource.Token);
-
-                            // Indexes are created only after all entries have been inserted.
-                            targetDatabaseAccessor.CreateIndex();
-                            if (decoySearch) decoyDatabaseAccessor.CreateIndex();
-
-                            // Clearing the flag marks the library as complete, so cleanup keeps it
-                            // on disk.
-                            WritingLibraries = false;
                         }
+
+                        // Indexes are created only after all entries have been inserted.
+                        targetDatabaseAccessor.CreateIndex();
+                        if (decoySearch) decoyDatabaseAccessor.CreateIndex();
+
+                        // Clearing the flag marks the library as complete, so cleanup keeps it
+                        // on disk.
+                        WritingLibraries = false;
                     }
                     else
                     {

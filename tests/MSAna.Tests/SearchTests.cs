@@ -135,8 +135,12 @@ namespace MSAna.Tests
         }
 
         [Fact]
-        public void NoDecoySearchWritesTargetRowsOnly()
+        public void NoDecoySearchWritesTargetRowsOnlyAndKeepsItsLibrary()
         {
+            if (Directory.Exists(ProgramRun.LibraryCache))
+            {
+                Directory.Delete(ProgramRun.LibraryCache, true);
+            }
             var run = new ProgramRun();
             run.Set("decoy_search", "false");
 
@@ -144,6 +148,8 @@ namespace MSAna.Tests
 
             Assert.Contains("4 Target PSM  0 Decoy PSM", output);
             Assert.Equal(new[] { "0" }, run.Rows().Select(row => row["Decoy"]).Distinct());
+            Assert.Equal(new[] { "msana_target.sqlite" }, Directory.GetDirectories(ProgramRun.LibraryCache)
+                .SelectMany(Directory.GetFiles).Select(Path.GetFileName));
         }
 
         [Fact]
