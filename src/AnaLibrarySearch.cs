@@ -553,7 +553,7 @@ namespace MSAna.CommandLine
         /// The first caller marks the node complete and closes the queue for adding, which ends a
         /// consumer blocked in GetConsumingEnumerable. It then cancels the token for the other
         /// tasks, cleans up and logs the exception. The lock serializes callers that pass the flag
-        /// check at the same time.
+        /// check at the same time, and a caller that finds the node already completed returns.
         /// </summary>
         private void AbortNode(Exception ex)
         {
@@ -561,6 +561,7 @@ namespace MSAna.CommandLine
             {
                 lock(this)
                 {
+                    if (NodeIsCompleted) return;
                     NodeIsCompleted = true;
                     inputSpectrumQueue.CompleteAdding();
                     tokenSource.Cancel();
