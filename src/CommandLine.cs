@@ -364,10 +364,10 @@ namespace MSAna.CommandLine
 
             // Putting search results in current spectrum file folder
             var outputFolder = Path.GetDirectoryName(Parameters.SpectrumFileList.First());
-            // Month-day-hour-minute with hh on the 12-hour clock and no year, so 14:05 gives a
-            // name ending "-02-05.csv"; a bare spectrum file name has an empty folder, which puts
-            // the result in the current directory.
-            var now = DateTime.Now.ToString("_MM-dd-hh-mm");
+            // Year-month-day-hour-minute on the 24-hour clock, so 14:05 gives a name ending
+            // "-14-05.csv"; a bare spectrum file name has an empty folder, which puts the result
+            // in the current directory.
+            var now = DateTime.Now.ToString("_yyyy-MM-dd-HH-mm");
             var fileName = "MSAnaSearch" + now + Constants.ExtensionCSV;
 
             // Check for writing access to output folder
