@@ -30,6 +30,14 @@ namespace MSAna.Tests
             }
         }
 
+        public static void ClearLibraryCache()
+        {
+            if (Directory.Exists(LibraryCache))
+            {
+                Directory.Delete(LibraryCache, true);
+            }
+        }
+
         public static string ExampleDirectory(string from)
         {
             var example = Path.Combine(from, "example");

@@ -72,10 +72,7 @@ namespace MSAna.Tests
         [Fact]
         public void LibraryCacheIsReusedForTheSameSettingsOnly()
         {
-            if (Directory.Exists(ProgramRun.LibraryCache))
-            {
-                Directory.Delete(ProgramRun.LibraryCache, true);
-            }
+            ProgramRun.ClearLibraryCache();
             var first = new ProgramRun();
             var second = new ProgramRun();
             var changed = new ProgramRun();
@@ -137,10 +134,7 @@ namespace MSAna.Tests
         [Fact]
         public void NoDecoySearchWritesTargetRowsOnlyAndKeepsItsLibrary()
         {
-            if (Directory.Exists(ProgramRun.LibraryCache))
-            {
-                Directory.Delete(ProgramRun.LibraryCache, true);
-            }
+            ProgramRun.ClearLibraryCache();
             var run = new ProgramRun();
             run.Set("decoy_search", "false");
 
