@@ -50,7 +50,7 @@ namespace MSAna.CommandLine
         /// <summary>
         /// Passed unchanged as the core share argument to every target and decoy MSAna search.
         /// </summary>
-        private static double usedPercantageCores = 1.0;
+        private static double usedPercentageCores = 1.0;
         private string unimodFile;
         /// <summary>
         /// Defaults to true; DECOY_SEARCH can switch it off, and then no decoy library is built or
@@ -933,7 +933,7 @@ namespace MSAna.CommandLine
             }
 
             log.Temp(string.Format("Starting target search on {0} spectra", numberOfSearchedSpectra));
-            Core.MSAna targetAna = new Core.MSAna(queryDatabaseAccessor, targetDatabaseAccessor, parameters, tokenSource.Token, usedPercantageCores);
+            Core.MSAna targetAna = new Core.MSAna(queryDatabaseAccessor, targetDatabaseAccessor, parameters, tokenSource.Token, usedPercentageCores);
             IEnumerable<Result> targetResults = targetAna.Search();
 
             log.Temp("Collecting target search results ...");
@@ -945,7 +945,7 @@ namespace MSAna.CommandLine
             if (decoySearch)
             {
                 log.Temp(string.Format("Starting decoy search on {0} spectra", queryDatabaseAccessor.GetNumberOfEntries()));
-                Core.MSAna decoyAna = new Core.MSAna(queryDatabaseAccessor, decoyDatabaseAccessor, parameters, tokenSource.Token, usedPercantageCores) { hitCounter = targetHits };
+                Core.MSAna decoyAna = new Core.MSAna(queryDatabaseAccessor, decoyDatabaseAccessor, parameters, tokenSource.Token, usedPercentageCores) { hitCounter = targetHits };
                 IEnumerable<Result> decoyResults = decoyAna.Search();
 
                 log.Temp("Collecting decoy search results ...");
