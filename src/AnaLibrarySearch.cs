@@ -39,7 +39,7 @@ namespace MSAna.CommandLine
         /// library build.
         /// </summary>
         internal SearchParameters parameters;
-        internal GeneralParameters parametersOther;
+        internal GeneralParameters generalParameters;
         
         /// <summary>
         /// Size of a full search batch; the input queue holds ten of these (100,000 entries) before
@@ -140,7 +140,7 @@ namespace MSAna.CommandLine
         /// </summary>
         internal AnaLibrarySearch(GeneralParameters parametersGeneral)
         {
-            parametersOther = parametersGeneral;
+            generalParameters = parametersGeneral;
             tokenSource = new CancellationTokenSource();
         }
         /// <summary>
@@ -151,7 +151,7 @@ namespace MSAna.CommandLine
         {
             log = Logger.GetLogger();
 
-            ParseSettingsFromFile(parametersOther.SettingsFile);
+            ParseSettingsFromFile(generalParameters.SettingsFile);
             SetupModifications();
         }
         /// <summary>
@@ -539,7 +539,7 @@ namespace MSAna.CommandLine
         /// </summary>
         public void StartNode()
         {
-            resultWriter = new ResultWriterCSV(parametersOther.OutputFile);
+            resultWriter = new ResultWriterCSV(generalParameters.OutputFile);
             writingResults = false;
 
             InputTask = Task.Factory.StartNew(() => OpenQuery(tokenSource.Token),
@@ -634,7 +634,7 @@ namespace MSAna.CommandLine
 
                 inputAccessor = new SQLiteSpectrumAccessor(new TextSpectrumContainer(), "");
                 int entry = 1;
-                foreach (string spectrumFile in parametersOther.SpectrumFileList)
+                foreach (string spectrumFile in generalParameters.SpectrumFileList)
                 {
                     inputAccessor.AddSpectrumSource(entry, spectrumFile, parameters);
                     log.Info(string.Format("  Adding query spectrum file {0}", spectrumFile));
@@ -673,7 +673,7 @@ namespace MSAna.CommandLine
                 stopWatchLibraryPreparation.Start();
                 try
                 {
-                    string librariesDirectory = Path.Combine(parametersOther.AnaDirectory, "Library");
+                    string librariesDirectory = Path.Combine(generalParameters.AnaDirectory, "Library");
                     
                     // Reuslts in no operation if directory already exists
                     Directory.CreateDirectory(librariesDirectory);
@@ -704,7 +704,7 @@ namespace MSAna.CommandLine
                         // Library files are numbered from 1 in list order.
                         int entry = 1;
                         // Iterating through libraries and adding each library
-                        foreach (string libraryFile in parametersOther.LibraryFileList)
+                        foreach (string libraryFile in generalParameters.LibraryFileList)
                         {
                             targetDatabaseAccessor.AddSpectrumSource(entry, libraryFile, parameters);
                             log.Info(string.Format("  Adding spectrum library file {0}", libraryFile));
@@ -803,11 +803,11 @@ namespace MSAna.CommandLine
         {
             StringBuilder name = new StringBuilder();
             
-            string conc = parametersOther.LibraryFileList
+            string conc = generalParameters.LibraryFileList
                 .Select(item => Path.GetFileName(item))
                 .Aggregate("", (a, b) => a + "_" + b);
 
-            string baseName = Path.GetFileNameWithoutExtension(parametersOther.LibraryFileList.First());
+            string baseName = Path.GetFileNameWithoutExtension(generalParameters.LibraryFileList.First());
             name.Append(baseName.Length <= 12 ? baseName : baseName.Substring(0, 12)); // this part is just for user-friendliness
             name.Append('_');
             name.Append(GetCryptoHash(conc).Substring(0, 12));
