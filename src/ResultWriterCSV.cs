@@ -81,8 +81,8 @@ namespace MSAna.CommandLine
 
             // 23 fixed columns, plus 11 ion types times four, plus SearchSpace give 68 header
             // columns.
-            var x = new string[] { "score", "total", "y", "b", "a", "z", "c", "x", "internal", "precursor", "other" };
-            foreach (var ion in x)
+            var ionTypes = new string[] { "score", "total", "y", "b", "a", "z", "c", "x", "internal", "precursor", "other" };
+            foreach (var ion in ionTypes)
             {
                 sb.Append(ion).Append("IonIntensity").Append(Separator);
                 sb.Append(ion).Append("IonIntensityMatched").Append(Separator);
@@ -156,8 +156,8 @@ namespace MSAna.CommandLine
             sb.Append(result.MatchedQueryIntensity[hit].ToString("0.##")).Append(Separator);
             sb.Append(result.MatchedLibraryIntensity[hit].ToString("0.##")).Append(Separator);
 
-            var x = new string[] { "score", "total", "y", "b", "a", "z", "c", "x", "internal", "precursor", "other" };
-            foreach (var ion in x)
+            var ionTypes = new string[] { "score", "total", "y", "b", "a", "z", "c", "x", "internal", "precursor", "other" };
+            foreach (var ion in ionTypes)
             {
                 // Each ion type needs both a plain key and a "_match" key in both annotation
                 // dictionaries, read in the same order as the header.
