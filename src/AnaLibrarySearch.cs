@@ -236,11 +236,10 @@ namespace MSAna.CommandLine
                                 break;
                             case "SCORING_IONS":
                                 xmlFile.Read();
-                                string ionstring = xmlFile.Value;
                                 // Ion names are resolved with the fragmentation type parsed so
                                 // far, so a FRAGMENT_TYPE element only affects them if it appears
                                 // earlier in the file.
-                                parameters.ScoringIons = GetIonsFromString(ionstring);
+                                parameters.ScoringIons = GetIonsFromString(xmlFile.Value);
                                 break;
                             case "SHOW_RANKS":
                                 xmlFile.Read();
