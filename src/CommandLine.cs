@@ -6,7 +6,6 @@
  * input, output path, library input, settings file. The static Parameters object and the help flag
  * are the state these methods share. A help request stops both parsing and the search.
  */
-using MSAna.CommandLine;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
